@@ -40,7 +40,7 @@ void *CreateService(void *manager, const char *serviceName, const char *displayN
                     unsigned int *tagId, const char *dependencies, const char *serviceStartName,
                     const char *password)
 {
-    if (manager == NULL || ((Handle *)manager)->kind != MANAGER_HANDLE || serviceName == NULL)
+    if (manager == NULL || ((Handle *)manager)->kind != MANAGER_HANDLE)
     {
         errno = EINVAL;
         return NULL;
